@@ -570,7 +570,8 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (!_initialized || !_isPowered)
             return -1001;
 
-        var payload = new SimSetAoPayload { Channel = channel, Value = value };
+        // The server holds raw values, as it does for AI, so the raw value is sent.
+        var payload = new SimSetAoPayload { Channel = channel, Value = AnalogScaler.PhysicalToRaw(value, channel < _daConfigs.Length ? _daConfigs[channel] : null) };
         var resp = SendCommand("setAo", payload);
         if (resp == null) return -1002;
 

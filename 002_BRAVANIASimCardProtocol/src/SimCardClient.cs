@@ -33,6 +33,12 @@ public sealed class SimCardClient : IDisposable
     private readonly Dictionary<string, TaskCompletionSource<SimCardResponse>> _pending = new();
     private readonly byte[] _recvBuffer = new byte[65536];
     private readonly StringBuilder _recvBuilder = new();
+    /// <summary>
+    /// One decoder for the connection keeps a multi-byte UTF-8 character that is split across two
+    /// reads.
+    /// </summary>
+    private readonly Decoder _recvDecoder = Encoding.UTF8.GetDecoder();
+    private readonly char[] _recvChars = new char[Encoding.UTF8.GetMaxCharCount(65536)];
 
     public SimCardClient(TcpClient tcp)
     {
@@ -130,14 +136,15 @@ public sealed class SimCardClient : IDisposable
                 while (!_cts.Token.IsCancellationRequested)
                 {
                     int bytesRead = await _stream.ReadAsync(_recvBuffer, _cts.Token);
-                    // Zero bytes means the peer closed the stream; the loop ends without failing
-                    // the pending requests.
+                    // Zero bytes means the peer closed the stream; the pending requests fail as
+                    // for a broken connection.
                     if (bytesRead == 0)
+                    {
+                        DisconnectAll();
                         break;
+                    }
 
-                    // A multi-byte UTF-8 character split across two reads decodes wrongly here,
-                    // since each chunk is decoded on its own.
-                    var chunk = Encoding.UTF8.GetString(_recvBuffer, 0, bytesRead);
+                    var chunk = new string(_recvChars, 0, _recvDecoder.GetChars(_recvBuffer, 0, bytesRead, _recvChars, 0));
                     lock (_recvBuilder)
                     {
                         _recvBuilder.Append(chunk);

@@ -34,6 +34,76 @@ public sealed class SimCardStatusPayload
 }
 
 /// <summary>
+/// 单轴状态
+/// </summary>
+public sealed class SimAxisState
+{
+    /// <summary>
+    /// Status holds MotionStatus bits as an int.
+    /// </summary>
+    [JsonPropertyName("axisNo")] public int AxisNo { get; set; }
+    [JsonPropertyName("positionMm")] public double PositionMm { get; set; }
+    [JsonPropertyName("targetPositionMm")] public double TargetPositionMm { get; set; }
+    [JsonPropertyName("speedMmPerSec")] public double SpeedMmPerSec { get; set; }
+    [JsonPropertyName("isServoOn")] public bool IsServoOn { get; set; }
+    [JsonPropertyName("isMoving")] public bool IsMoving { get; set; }
+    [JsonPropertyName("status")] public int Status { get; set; }
+}
+
+/// <summary>
+/// 单轴运动请求的 payload（绝对 / 相对 / JOG）
+/// </summary>
+public sealed class SimMovePayload
+{
+    /// <summary>
+    /// Position is used by moveAbs, Distance by moveRel and Direction (1 or -1) by jog.
+    /// </summary>
+    [JsonPropertyName("axisNo")] public int AxisNo { get; set; }
+    [JsonPropertyName("position")] public double Position { get; set; }
+    [JsonPropertyName("distance")] public double Distance { get; set; }
+    [JsonPropertyName("velocity")] public double Velocity { get; set; }
+    [JsonPropertyName("direction")] public int Direction { get; set; }
+    [JsonPropertyName("acceleration")] public double Acceleration { get; set; }
+    [JsonPropertyName("deceleration")] public double Deceleration { get; set; }
+}
+
+/// <summary>
+/// 设置 DO 请求的 payload
+/// </summary>
+public sealed class SimSetDoPayload
+{
+    [JsonPropertyName("index")] public int Index { get; set; }
+    [JsonPropertyName("value")] public bool Value { get; set; }
+}
+
+/// <summary>
+/// 设置 AO 请求的 payload
+/// </summary>
+public sealed class SimSetAoPayload
+{
+    [JsonPropertyName("channel")] public int Channel { get; set; }
+    [JsonPropertyName("value")] public double Value { get; set; }
+}
+
+/// <summary>
+/// 设置位置请求的 payload
+/// </summary>
+public sealed class SimSetPositionPayload
+{
+    [JsonPropertyName("axisNo")] public int AxisNo { get; set; }
+    [JsonPropertyName("position")] public double Position { get; set; }
+}
+
+/// <summary>
+/// 伺服使能请求的 payload
+/// </summary>
+public sealed class SimSetServoPayload
+{
+    [JsonPropertyName("axisNo")] public int AxisNo { get; set; }
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
+}
+
+/// <summary>
 /// 配置板卡请求的 payload
 /// </summary>
 public sealed class SimCardConfigurePayload
