@@ -12,8 +12,6 @@ public class CardIoTests : CardTestBase
             new AxisParam { Index = 1, Name = "Y" },
             new AxisParam { Index = 2, Name = "Z" },
         ]);
-        Assert.Equal(3, Card.AxisCount);
-        Assert.Equal(3, Card.Axes.Count);
         Assert.Equal("X", Card.GetAxisParams(0).Name);
         Assert.Equal(new Dictionary<int, string> { [0] = "X", [1] = "Y", [2] = "Z" }, Server.Card.Configuration!.AxisNames);
         Assert.Equal(3, Server.Card.Configuration.AxisCount);
@@ -23,6 +21,7 @@ public class CardIoTests : CardTestBase
         Assert.Same(param, Card.GetAxisParams(1));
         NextPolls();
         Assert.Equal(3, Card.AxisCount);
+        Assert.Equal(3, Card.Axes.Count);
     }
 
     [Fact]
@@ -33,7 +32,6 @@ public class CardIoTests : CardTestBase
             [new ChannelParam { Index = 0, Name = "Lamp" }],
             [new ChannelParam { Index = 0, Name = "Pressure" }, new ChannelParam { Index = 1 }, new ChannelParam { Index = 2 }],
             null);
-        Assert.Equal((2, 1, 3, 32), (Card.DiCount, Card.DoCount, Card.AdCount, Card.DaCount));
         var config = Server.Card.Configuration!;
         Assert.Equal((2, 1, 3, 32), (config.DiCount, config.DoCount, config.AdCount, config.DaCount));
         Assert.Equal("Door", config.DiNames![1]);

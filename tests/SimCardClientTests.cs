@@ -61,6 +61,14 @@ public sealed class SimCardClientTests : IDisposable
     }
 
     [Fact]
+    public void SilentServerTimesOut()
+    {
+        var watch = Stopwatch.StartNew();
+        Assert.ThrowsAny<OperationCanceledException>(() => _client.Send(SimCardCommands.GetStatus, null, TimeSpan.FromMilliseconds(300)));
+        Assert.InRange(watch.Elapsed, TimeSpan.FromMilliseconds(250), TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public void ServerClosingFailsTheWaitingRequestAtOnce()
     {
         var server = Task.Run(() =>
