@@ -35,19 +35,15 @@ public sealed class SimCardClientTests : IDisposable
 
     private JsonElement NextRequest() => JsonDocument.Parse(_requests.ReadLine()!).RootElement;
 
-    private void Reply(JsonElement request, string payload)
-    {
-        var line = $"{{\"requestId\":\"{request.GetProperty("requestId").GetString()}\",\"success\":true,\"payload\":\"{payload}\"}}\n";
-        _peer.GetStream().Write(Encoding.UTF8.GetBytes(line));
-    }
+    private static byte[] ReplyLine(JsonElement request, string payload)
+        => Encoding.UTF8.GetBytes($"{{\"requestId\":\"{request.GetProperty("requestId").GetString()}\",\"success\":true,\"payload\":\"{payload}\"}}\n");
 
     [Fact]
     public void ReplySplitInsideACharacterDecodesWhole()
     {
         var server = Task.Run(() =>
         {
-            var requestId = NextRequest().GetProperty("requestId").GetString();
-            var bytes = Encoding.UTF8.GetBytes($"{{\"requestId\":\"{requestId}\",\"success\":true,\"payload\":\"轴号无效\"}}\n");
+            var bytes = ReplyLine(NextRequest(), "轴号无效");
             var split = Array.IndexOf(bytes, Encoding.UTF8.GetBytes("轴")[0]) + 1;
             _peer.GetStream().Write(bytes, 0, split);
             Thread.Sleep(100);
@@ -91,8 +87,8 @@ public sealed class SimCardClientTests : IDisposable
             var first = NextRequest();
             var second = NextRequest();
             // Answered in reverse order, so only the requestId can match them up.
-            Reply(second, second.GetProperty("command").GetString()!);
-            Reply(first, first.GetProperty("command").GetString()!);
+            _peer.GetStream().Write(ReplyLine(second, second.GetProperty("command").GetString()!));
+            _peer.GetStream().Write(ReplyLine(first, first.GetProperty("command").GetString()!));
         });
 
         var answers = new[] { "getDi", "getDo" }.AsParallel().WithDegreeOfParallelism(2)
