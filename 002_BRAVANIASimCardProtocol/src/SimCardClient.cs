@@ -62,7 +62,15 @@ public sealed class SimCardClient : IDisposable
         // Closing the socket is the only effect of the timeout; the blocking Connect is not handed
         // the token.
         cts.Token.Register(() => tcp.Close());
-        tcp.Connect(host, port);
+        try
+        {
+            tcp.Connect(host, port);
+        }
+        catch
+        {
+            tcp.Dispose();
+            throw;
+        }
 
         var client = new SimCardClient(tcp);
         client.StartReceiveLoop();
@@ -231,11 +239,12 @@ public sealed class SimCardClient : IDisposable
         if (_disposed) return;
         _disposed = true;
 
-        // Cancelling first ends the receive loop's pending read, and that loop then exits without
-        // failing pending requests.
+        // Cancelling first ends the receive loop's pending read; that loop exits without failing
+        // pending requests, so they are failed here once the socket is closed.
         _cts.Cancel();
         _stream.Dispose();
         _tcp.Dispose();
+        DisconnectAll();
         _cts.Dispose();
     }
 }
