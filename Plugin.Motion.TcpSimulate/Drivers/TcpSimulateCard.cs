@@ -8,7 +8,6 @@ using BRAVANIA.Motion.Enums;
 using BRAVANIA.Motion.Models;
 using BRAVANIA.Motion.Requests;
 using BRAVANIA.SimCard.Protocol;
-using SimStatusPayload = BRAVANIA.SimCard.Protocol.SimCardStatusPayload;
 
 namespace Plugin.Motion.TcpSimulate.Drivers;
 
@@ -306,7 +305,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             try
             {
                 var status = resp.Payload is JsonElement element
-                    ? JsonSerializer.Deserialize<SimStatusPayload>(element)
+                    ? JsonSerializer.Deserialize<SimCardStatusPayload>(element)
                     : null;
                 // A payload that is not a JsonElement, or that deserializes to null, leaves every
                 // cached value as it was, including _isPowered.
@@ -376,7 +375,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
     /// Zero or negative counts in the payload keep the previous value. It runs inside the caller's
     /// lock because it resizes the shared arrays.
     /// </summary>
-    private void ApplyServerCounts(SimStatusPayload payload)
+    private void ApplyServerCounts(SimCardStatusPayload payload)
     {
         if (payload.AxisCount > 0)
         {
