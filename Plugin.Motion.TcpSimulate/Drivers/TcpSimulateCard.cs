@@ -513,11 +513,11 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (index < 0 || index >= _doCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         var payload = new SimSetDoPayload { Index = index, Value = status != 0 };
         var resp = SendCommand("setDo", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
 
         // The cached value is written once any reply arrives. The next status refresh overwrites
         // it with the server's value.
@@ -567,12 +567,12 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (channel < 0 || channel >= _daCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         // The server holds raw values, as it does for AI, so the raw value is sent.
         var payload = new SimSetAoPayload { Channel = channel, Value = AnalogScaler.PhysicalToRaw(value, channel < _daConfigs.Length ? _daConfigs[channel] : null) };
         var resp = SendCommand("setAo", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
         {
@@ -731,11 +731,11 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisNo < 0 || axisNo >= _axisCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         var payload = new SimSetPositionPayload { AxisNo = axisNo, Position = position };
         var resp = SendCommand("setPosition", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
         {
@@ -791,11 +791,11 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisNo < 0 || axisNo >= _axisCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         var payload = new SimClearAlarmPayload { AxisNo = axisNo };
         var resp = SendCommand("clearAlarm", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
         {
@@ -811,11 +811,11 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisNo < 0 || axisNo >= _axisCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         var payload = new SimSetServoPayload { AxisNo = axisNo, Enabled = status != 0 };
         var resp = SendCommand("setServo", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock) { _axes[axisNo].IsServoOn = status != 0; }
         _logger?.Debug($"[TcpSimulate] Axis[{axisNo}] 伺服 {(status == 1 ? "使能" : "关闭")}");
@@ -838,7 +838,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisNo < 0 || axisNo >= _axisCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         // A maxVelocity of zero or less falls back to the axis parameter's maximum velocity.
         // startVelocity is not sent.
@@ -849,7 +849,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Acceleration = acceleration, Deceleration = deceleration
         };
         var resp = SendCommand("moveAbs", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
         // A rejected move leaves the local state untouched. Only an accepted move marks the axis
         // moving.
         if (!resp.Success) return resp.ErrorCode;
@@ -874,7 +874,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisNo < 0 || axisNo >= _axisCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         var payload = new SimMovePayload
         {
@@ -883,7 +883,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Acceleration = acceleration, Deceleration = deceleration
         };
         var resp = SendCommand("moveRel", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
         lock (_lock)
@@ -906,7 +906,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisNo < 0 || axisNo >= _axisCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         // The sign of maxVelocity picks the direction, with zero treated as positive. The server
         // receives the magnitude only.
@@ -917,7 +917,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Direction = direction, Acceleration = acceleration, Deceleration = deceleration
         };
         var resp = SendCommand("jog", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
         lock (_lock)
@@ -952,7 +952,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         // checked before power (-1001).
         if (axes.Length != targets.Length || axes.Length < 2) return -1;
         foreach (var axis in axes) { if (axis < 0 || axis >= _axisCount) return -1; }
-        if (!_initialized || !_isPowered) return -1001;
+        if (!_initialized || !_isPowered) return SimCardErrors.CardNotPowered;
         var velocity = request.Velocity.MaxVelocity;
         var acceleration = request.Velocity.Acceleration ?? 0;
         var deceleration = request.Velocity.Deceleration ?? acceleration;
@@ -966,7 +966,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisX < 0 || axisX >= _axisCount || axisY < 0 || axisY >= _axisCount || axisX == axisY)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         var velocity = request.Velocity.MaxVelocity;
         var acceleration = request.Velocity.Acceleration ?? 0;
@@ -985,7 +985,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Deceleration = deceleration
         };
         var resp = SendCommand("moveArc", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
         lock (_lock)
@@ -1003,7 +1003,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         var targets = request.TargetPositions.ToArray();
         if (axes.Length != targets.Length || axes.Length < 2) return -1;
         foreach (var axis in axes) { if (axis < 0 || axis >= _axisCount) return -1; }
-        if (!_initialized || !_isPowered) return -1001;
+        if (!_initialized || !_isPowered) return SimCardErrors.CardNotPowered;
 
         var velocity = request.Velocity.MaxVelocity;
         var acceleration = request.Velocity.Acceleration ?? 0;
@@ -1017,7 +1017,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         var deltas = request.TargetPositions.ToArray();
         if (axes.Length != deltas.Length || axes.Length < 2) return -1;
         foreach (var axis in axes) { if (axis < 0 || axis >= _axisCount) return -1; }
-        if (!_initialized || !_isPowered) return -1001;
+        if (!_initialized || !_isPowered) return SimCardErrors.CardNotPowered;
 
         var velocity = request.Velocity.MaxVelocity;
         var acceleration = request.Velocity.Acceleration ?? 0;
@@ -1042,7 +1042,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Velocity = velocity, Acceleration = acceleration, Deceleration = deceleration
         };
         var resp = SendCommand("moveLinear", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
         lock (_lock)
@@ -1076,7 +1076,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         if (axisNo < 0 || axisNo >= _axisCount)
             return -1;
         if (!_initialized || !_isPowered)
-            return -1001;
+            return SimCardErrors.CardNotPowered;
 
         var payload = new SimHomePayload
         {
@@ -1086,7 +1086,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Offset = offsetMm
         };
         var resp = SendCommand("home", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
         lock (_lock)
@@ -1115,7 +1115,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         // SendCommand returns null without a connected client.
         var payload = new { AxisNo = axisNo };
         var resp = SendCommand("stop", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
         {
@@ -1138,7 +1138,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
 
         var payload = new { AxisNo = axisNo };
         var resp = SendCommand("eStop", payload);
-        if (resp == null) return -1002;
+        if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
         {
@@ -1165,20 +1165,20 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
     public int StartTorqueControl(int axisNo, int torqueRaw)
     {
         if (axisNo < 0 || axisNo >= _axisCount) return -1;
-        return -4001;
+        return SimCardErrors.NotSupported;
     }
 
     public int ChangeTorque(int axisNo, int torqueRaw)
     {
         if (axisNo < 0 || axisNo >= _axisCount) return -1;
-        return -4001;
+        return SimCardErrors.NotSupported;
     }
 
     public int GetTorque(int axisNo, out int torqueRaw)
     {
         torqueRaw = 0;
         if (axisNo < 0 || axisNo >= _axisCount) return -1;
-        return -4001;
+        return SimCardErrors.NotSupported;
     }
 
     #endregion
@@ -1189,7 +1189,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
     {
         if (axisNo < 0 || axisNo >= _axisCount) return -1;
         // Only MotionCtrlMode.None is accepted. Any other mode returns -4001.
-        return mode == MotionCtrlMode.None ? 0 : -4001;
+        return mode == MotionCtrlMode.None ? 0 : SimCardErrors.NotSupported;
     }
 
     public int GetControlMode(int axisNo, out MotionCtrlMode mode)

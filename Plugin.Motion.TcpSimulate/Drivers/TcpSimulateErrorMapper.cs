@@ -1,5 +1,6 @@
 using BRAVANIA.Motion.AdapterSupport;
 using BRAVANIA.Motion.Enums;
+using BRAVANIA.SimCard.Protocol;
 
 namespace Plugin.Motion.TcpSimulate.Drivers;
 
@@ -20,14 +21,14 @@ internal sealed class TcpSimulateErrorMapper : MotionErrorMapperBase
         // tell them apart; any code not listed, including positive values, maps to Unknown.
         return rawCode switch
         {
-            0 => MotionErrorCode.Ok,
-            -1001 => MotionErrorCode.DriverNotReady,
-            -1002 => MotionErrorCode.CommTimeout,
-            -2001 => MotionErrorCode.NotConnected,
-            -2002 => MotionErrorCode.ProtocolError,
-            -2003 => MotionErrorCode.ProtocolError,
-            -3001 => MotionErrorCode.HardLimitHit,
-            -4001 => MotionErrorCode.MotionTimeout,
+            SimCardErrors.Success => MotionErrorCode.Ok,
+            SimCardErrors.CardNotPowered => MotionErrorCode.DriverNotReady,
+            SimCardErrors.CardNotConnected => MotionErrorCode.CommTimeout,
+            SimCardErrors.InvalidAxis => MotionErrorCode.NotConnected,
+            SimCardErrors.InvalidIndex => MotionErrorCode.ProtocolError,
+            SimCardErrors.InvalidParameter => MotionErrorCode.ProtocolError,
+            SimCardErrors.MotionFailed => MotionErrorCode.HardLimitHit,
+            SimCardErrors.NotSupported => MotionErrorCode.MotionTimeout,
             _ => MotionErrorCode.Unknown
         };
     }
