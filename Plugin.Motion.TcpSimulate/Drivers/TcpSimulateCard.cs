@@ -147,7 +147,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         // configured counts before it reports them back. If any step throws, Initialize disposes
         // the client and returns -1.
         _client = SimCardClient.Connect(_host, _port, ConnectTimeout);
-        _client.Send("hello", null, CommandTimeout);
+        _client.Send(SimCardCommands.Hello, null, CommandTimeout);
         lock (_lock) { EnsureAxisArrays(); EnsureIoArrays(); }
 
         SyncNamesToServer();
@@ -292,7 +292,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         try
         {
             lock (_lock) { EnsureAxisArrays(); EnsureIoArrays(); }
-            var resp = SendCommand("getStatus", null, StatusTimeout);
+            var resp = SendCommand(SimCardCommands.GetStatus, null, StatusTimeout);
             if (resp == null || !resp.Success)
             {
                 // A null reply (no client, disconnected, timeout or exception) or a reply with
@@ -516,7 +516,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             return SimCardErrors.CardNotPowered;
 
         var payload = new SimSetDoPayload { Index = index, Value = status != 0 };
-        var resp = SendCommand("setDo", payload);
+        var resp = SendCommand(SimCardCommands.SetDo, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
 
         // The cached value is written once any reply arrives. The next status refresh overwrites
@@ -571,7 +571,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
 
         // The server holds raw values, as it does for AI, so the raw value is sent.
         var payload = new SimSetAoPayload { Channel = channel, Value = AnalogScaler.PhysicalToRaw(value, channel < _daConfigs.Length ? _daConfigs[channel] : null) };
-        var resp = SendCommand("setAo", payload);
+        var resp = SendCommand(SimCardCommands.SetAo, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
@@ -691,7 +691,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             if (aoNames.Count > 0) payload.AoNames = aoNames;
         }
 
-        SendCommand("configureCard", payload);
+        SendCommand(SimCardCommands.ConfigureCard, payload);
     }
 
     /// <summary>
@@ -734,7 +734,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             return SimCardErrors.CardNotPowered;
 
         var payload = new SimSetPositionPayload { AxisNo = axisNo, Position = position };
-        var resp = SendCommand("setPosition", payload);
+        var resp = SendCommand(SimCardCommands.SetPosition, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
@@ -794,7 +794,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             return SimCardErrors.CardNotPowered;
 
         var payload = new SimClearAlarmPayload { AxisNo = axisNo };
-        var resp = SendCommand("clearAlarm", payload);
+        var resp = SendCommand(SimCardCommands.ClearAlarm, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
@@ -814,7 +814,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             return SimCardErrors.CardNotPowered;
 
         var payload = new SimSetServoPayload { AxisNo = axisNo, Enabled = status != 0 };
-        var resp = SendCommand("setServo", payload);
+        var resp = SendCommand(SimCardCommands.SetServo, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock) { _axes[axisNo].IsServoOn = status != 0; }
@@ -848,7 +848,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Velocity = maxVelocity > 0 ? maxVelocity : _axes[axisNo].Param.MaxVelocityMmPerSec,
             Acceleration = acceleration, Deceleration = deceleration
         };
-        var resp = SendCommand("moveAbs", payload);
+        var resp = SendCommand(SimCardCommands.MoveAbs, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
         // A rejected move leaves the local state untouched. Only an accepted move marks the axis
         // moving.
@@ -882,7 +882,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Velocity = maxVelocity > 0 ? maxVelocity : _axes[axisNo].Param.MaxVelocityMmPerSec,
             Acceleration = acceleration, Deceleration = deceleration
         };
-        var resp = SendCommand("moveRel", payload);
+        var resp = SendCommand(SimCardCommands.MoveRel, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
@@ -916,7 +916,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             AxisNo = axisNo, Velocity = Math.Abs(maxVelocity),
             Direction = direction, Acceleration = acceleration, Deceleration = deceleration
         };
-        var resp = SendCommand("jog", payload);
+        var resp = SendCommand(SimCardCommands.Jog, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
@@ -984,7 +984,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Acceleration = acceleration,
             Deceleration = deceleration
         };
-        var resp = SendCommand("moveArc", payload);
+        var resp = SendCommand(SimCardCommands.MoveArc, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
@@ -1041,7 +1041,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             AxisNos = axisNos, Targets = targets,
             Velocity = velocity, Acceleration = acceleration, Deceleration = deceleration
         };
-        var resp = SendCommand("moveLinear", payload);
+        var resp = SendCommand(SimCardCommands.MoveLinear, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
@@ -1085,7 +1085,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             Acceleration = acceleration, Deceleration = deceleration,
             Offset = offsetMm
         };
-        var resp = SendCommand("home", payload);
+        var resp = SendCommand(SimCardCommands.Home, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
         if (!resp.Success) return resp.ErrorCode;
 
@@ -1114,7 +1114,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
         // No power or initialization check is made, so a stop is still sent while unpowered.
         // SendCommand returns null without a connected client.
         var payload = new { AxisNo = axisNo };
-        var resp = SendCommand("stop", payload);
+        var resp = SendCommand(SimCardCommands.Stop, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
@@ -1137,7 +1137,7 @@ public class TcpSimulateCard : IMotionCard, IInterpolationMotionCard, IMultiAxis
             return -1;
 
         var payload = new { AxisNo = axisNo };
-        var resp = SendCommand("eStop", payload);
+        var resp = SendCommand(SimCardCommands.EStop, payload);
         if (resp == null) return SimCardErrors.CardNotConnected;
 
         lock (_lock)
