@@ -102,8 +102,7 @@ public sealed class SimCardClient : IDisposable
             };
 
             var json = JsonSerializer.Serialize(request, JsonOptions);
-            var msg = json + "\n";
-            var bytes = Encoding.UTF8.GetBytes(msg);
+            var bytes = Encoding.UTF8.GetBytes(json + "\n");
 
             // The same lock as _pending, so two writers never interleave the bytes of their lines.
             lock (_lock)
